@@ -538,6 +538,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     string Aaa = Util.ByteToHexString(all.ToArray());
 
                     // Overwrites the original library with the temp copy.
+                    bw.Close();
                     File.Copy(pathTemp,extPath,true);
                 }
                 else
@@ -559,7 +560,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
         /// <summary>
         /// Builds one htim record: a fixed-layout header of len bytes followed by its hohm string
-        /// records. len comes from the first diagnostics entry typed "Htim", otherwise 660.
+        /// records. len comes from the first diagnostics entry typed "htim", otherwise 660.
         /// </summary>
         private void WriteHtim(ref MemoryStream ms, Track track)
         {
@@ -567,7 +568,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             try
             {
-                len = ((from ir in this.diagnostics where ir.Type == "Htim" select ir)).First().Length;
+                len = ((from ir in this.diagnostics where ir.Type == "htim" select ir)).First().Length;
             }
             catch
             {
