@@ -167,8 +167,7 @@ namespace iTunesAnalyze.LibraryWriteData
             {
                 try
                 {
-                    Type type = Type.GetTypeFromCLSID(new Guid("DC0C2640-1415-4644-875C-6F4D769839BA"));
-                    itunesapp = (iTunesApp)Activator.CreateInstance(type);
+                    itunesapp = new iTunesApp();
                 }
                 catch
                 {
@@ -668,11 +667,11 @@ namespace iTunesAnalyze.LibraryWriteData
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            if (Playlists != null)
+            if (Playlists != null && Marshal.IsComObject(Playlists))
                 Marshal.FinalReleaseComObject(Playlists);
-            if (mainLibrary != null)
+            if (mainLibrary != null && Marshal.IsComObject(mainLibrary))
                 Marshal.FinalReleaseComObject(mainLibrary);
-            if (itunesapp != null)
+            if (itunesapp != null && Marshal.IsComObject(itunesapp))
                 Marshal.FinalReleaseComObject(itunesapp);
         }
 
@@ -680,7 +679,7 @@ namespace iTunesAnalyze.LibraryWriteData
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            if (obj != null)
+            if (obj != null && Marshal.IsComObject(obj))
                 Marshal.FinalReleaseComObject(obj);
         }
     }
