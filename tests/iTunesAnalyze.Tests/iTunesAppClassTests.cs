@@ -44,6 +44,38 @@ namespace iTunesAnalyze.Tests
             return folder;
         }
 
+        /// <summary>
+        /// A WAV file that TagLib can tag: a RIFF header, a fmt chunk and a short data chunk.
+        /// </summary>
+        private static string NewWav(string folder, string name, string artist, string album)
+        {
+            string path = Path.Combine(folder, name);
+            using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF"));
+                w.Write(36 + 8);
+                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16);
+                w.Write((short)1);
+                w.Write((short)1);
+                w.Write(8000);
+                w.Write(16000);
+                w.Write((short)2);
+                w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data"));
+                w.Write(8);
+                w.Write(new byte[8]);
+            }
+            if (artist != null)
+            {
+                TagLib.File tagged = TagLib.File.Create(path);
+                tagged.Tag.Performers = new[] { artist };
+                tagged.Tag.Album = album;
+                tagged.Save();
+            }
+            return path;
+        }
+
         [Fact]
         public void ImportsFilesIntoTheLibraryOrIntoANamedPlaylist()
         {
@@ -141,6 +173,41 @@ namespace iTunesAnalyze.Tests
             new ParseLibrary().WriteData(new List<string> { file });
 
             Assert.Contains(file, Tracks(new iTunesApp().LibraryPlaylist).Select(t => t.Location));
+        }
+
+        [Fact]
+        public void CopiesFilesIntoArtistAndAlbumFoldersOfTheMusicFolder()
+        {
+            string myMusic = SetMyMusic();
+            string musicFolder = Path.Combine(myMusic, "iTunes", "iTunes Media");
+            File.WriteAllText(Path.Combine(myMusic, "iTunes", "iTunes Music Library.xml"),
+                "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\"><dict><key>Music Folder</key>" +
+                "<string>file://localhost/" + musicFolder.Replace(" ", "%20") + "/</string></dict></plist>");
+            string source = NewFolder();
+            string[] files = { NewWav(source, "tagged.wav", "Some Artist", "Live/Studio"), NewWav(source, "plain.wav", null, null) };
+            List<string> copying = new List<string>();
+            iTunesAppClass app = iTunesAppClass.getInstence();
+            app.CopyFilePrssagerEvent += (message, total, current) => copying.Add(message + " " + current + "/" + total);
+
+            List<string> copies = app.CopyFileToDest(files);
+
+            Assert.Equal(new[] { files[0] + " 1/2", files[1] + " 2/2" }, copying);
+            string[] expected =
+            {
+                Path.Combine(musicFolder, "Some Artist", "Live_Studio", "tagged.wav"),
+                Path.Combine(musicFolder, "Unknown Artist", "Unknown Album", "plain.wav"),
+            };
+            Assert.Equal(expected, copies.Select(c => c.Replace('\\', '/')));
+            Assert.Equal(File.ReadAllBytes(files[0]), File.ReadAllBytes(expected[0]));
+            Assert.Equal(File.ReadAllBytes(files[1]), File.ReadAllBytes(expected[1]));
+        }
+
+        [Fact]
+        public void TheMusicFolderIsEmptyWithoutTheMusicLibraryXml()
+        {
+            SetMyMusic();
+
+            Assert.Equal("", iTunesAppClass.GetiTunesMusicFolder());
         }
     }
 }
