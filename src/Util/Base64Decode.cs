@@ -31,7 +31,6 @@ namespace iTunesAnalyze.Util
             }
             MemoryStream os = new
             MemoryStream((chars.Length * 3 + 3) / 4);
-            byte[] result = new byte[(chars.Length * 3 + 3) / 4];
 
             for (int i = 0; i < chars.Length; i += 4)
             {
@@ -72,9 +71,7 @@ namespace iTunesAnalyze.Util
                 }
             }
 
-            os.Seek(0, System.IO.SeekOrigin.Begin);
-            os.Read(result,0,result.Length);
-            return result;
+            return os.ToArray();
 
         }
     }
