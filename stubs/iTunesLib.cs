@@ -138,10 +138,10 @@ namespace iTunesLib
         public IITOperationStatus AddFiles(ref object filePaths)
         {
             TrackList added = new TrackList();
+            StubPlaylist all = library ?? this;
             foreach (string path in ((IEnumerable)filePaths).Cast<string>().Where(File.Exists))
             {
                 string location = Path.GetFullPath(path);
-                StubPlaylist all = library ?? this;
                 IITTrack track = all.tracks.FirstOrDefault(t => ((StubTrack)t).Location == location);
                 if (track == null)
                 {
