@@ -113,10 +113,12 @@ namespace iTunesAnalyze.LibraryAnalyze
             reader.BaseStream.Seek(4 + 4 + 4, SeekOrigin.Current);
 
             String type = Util.toString(Util.GetInt32(reader));
+            length -= 16;
             while (length > 0)
             {
                 int prechunkLen = Util.GetInt32(reader);
                 type = Util.toString(Util.GetInt32(reader));
+                length -= 8;
 
                 if ("strt".Equals(type))
                 {
@@ -126,6 +128,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                 if (type.Equals("pech"))
                 {
                     ParseLibrary.HexDumpBytes(reader, length);
+                    length = 0;
                     
                 }
                 else

@@ -42,8 +42,7 @@ namespace iTunesAnalyze.LibraryAnalyze
         /// <summary>
         /// One entry per record read by drain, holding its origin in fileData, tag, length and key.
         /// WriteData uses these origins as byte offsets into lib.hdr.fileData, so they hold only
-        /// for the data this instance parsed. None of these lists is ever cleared, so parsing twice
-        /// on one instance appends a second copy.
+        /// for the data this instance parsed last. Each parse starts these lists anew.
         /// </summary>
         private List<InputRange> diagnostics = new List<InputRange>();
         private FileInfo file;
@@ -94,7 +93,7 @@ namespace iTunesAnalyze.LibraryAnalyze
         /// Appends tls as new htim records after the track list header and adds an hptm item for
         /// each to three playlists: the hpim keyed "0", the one keyed 204 and the one keyed by itt.
         /// The result is written to a copy under TEMP, which then overwrites the original. The
-        /// Trackid of every track in tls is overwritten.
+        /// Trackid of every track in tls is overwritten. The next call parses the written file again.
         /// </summary>
         internal void WriteData(List<Track> tls, iTunesType itt)
         {
@@ -124,22 +123,20 @@ namespace iTunesAnalyze.LibraryAnalyze
                 pathTemp = System.Environment.GetEnvironmentVariable("TEMP") +
                            "\\" + this.file.Name;
 
-                // From here on this.file is the temp copy, so later calls on this instance work
-                // against that path.
-                this.file = new FileInfo(pathTemp);
+                FileInfo tempFile = new FileInfo(pathTemp);
 
                 // Deleting first makes Create start from an empty file.
-                if (this.file.Exists)
+                if (tempFile.Exists)
                 {
-                    this.file.Delete();
+                    tempFile.Delete();
                 }
 
-                writeFileStream = this.file.Create();
+                writeFileStream = tempFile.Create();
             }
 
             if (writeFileStream != null)
             {
-                BinaryWriter bw = new BinaryWriter(writeFileStream);
+                using BinaryWriter bw = new BinaryWriter(writeFileStream);
 
                 MemoryStream writeMemoryStream = new MemoryStream();
 
@@ -537,9 +534,12 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                     string Aaa = Util.ByteToHexString(all.ToArray());
 
-                    // Overwrites the original library with the temp copy.
+                    // Overwrites the original library with the temp copy; the next call parses it
+                    // again.
                     bw.Close();
                     File.Copy(pathTemp,extPath,true);
+                    this.file.Refresh();
+                    lib = null;
                 }
                 else
                 {
@@ -810,11 +810,11 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
 
-            // The id is written only when its Encoding.Default bytes number exactly 8, matching
-            // how readHtim decoded it; anything else leaves the field zero.
+            // The id is written only when its ISO-8859-1 bytes number exactly 8, matching how
+            // readHtim decoded it; anything else leaves the field zero.
             string persistentId = null != track.Persistentid ? track.Persistentid.ToString() : "";
 
-            byte[] persBytes = Encoding.Default.GetBytes(persistentId);
+            byte[] persBytes = Encoding.GetEncoding("iso-8859-1").GetBytes(persistentId);
 
             if (persBytes.Length == 8)
             {
@@ -1333,6 +1333,12 @@ namespace iTunesAnalyze.LibraryAnalyze
             MemoryStream ms = new MemoryStream(fileMan.fileData);
 
             BinaryReader bReader = new BinaryReader(ms);
+
+            playlists = new List<Playlist>();
+            podcasts = new List<Podcast>();
+            tracks = new List<Track>();
+            resourcesWithArtwork = new List<Artwork>();
+            diagnostics = new List<InputRange>();
 
             path =  drain(bReader, fileMan.fileData.Length);
             
@@ -2054,7 +2060,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             byte[] persistentIDBytes = readPersistentId(reader);
 
-            track.Persistentid = Encoding.Default.GetString(persistentIDBytes);
+            track.Persistentid = persistentIDBytes != null ? Encoding.GetEncoding("iso-8859-1").GetString(persistentIDBytes) : null;
 
             reader.BaseStream.Seek(20, SeekOrigin.Current);
 
@@ -2140,7 +2146,7 @@ namespace iTunesAnalyze.LibraryAnalyze
         {
             byte[] b = new byte[8];
             b = reader.ReadBytes(b.Length);
-            if (!b.Equals(BLANK_ID))
+            if (!b.SequenceEqual(BLANK_ID))
             {
                 return b;
             }

@@ -117,15 +117,22 @@ namespace iTunesAnalyze.Tests
         }
 
         /// <summary>
-        /// A podcast record (103): 92 bytes, the url chunk, 60 bytes, then the link and aurl chunks.
+        /// A podcast record (103): 92 bytes, the url chunk, 60 bytes, the link chunk, a pech chunk
+        /// (16 bytes, a strt header and a 12-byte chunk), then the aurl chunk.
         /// </summary>
         public static byte[] HohmPodcast(string url, string link, string aurl)
         {
-            byte[] payload = Concat(new byte[92], Chunk("url ", url), new byte[60], Chunk("link", link), Chunk("aurl", aurl));
+            byte[] pech = Concat(Header(44, "pech"), new byte[16], Header(8, "strt"), Header(12, "data"), new byte[4]);
+            byte[] payload = Concat(new byte[92], Chunk("url ", url), new byte[60], Chunk("link", link), pech, Chunk("aurl", aurl));
             byte[] r = Record("hohm", 24, 16 + payload.Length, 16 + payload.Length);
             Int(r, 12, 103);
             payload.CopyTo(r, 16);
             return r;
+        }
+
+        private static byte[] Header(int length, string tag)
+        {
+            return Concat(Int(new byte[4], 0, length), Encoding.ASCII.GetBytes(tag));
         }
 
         private static byte[] Chunk(string tag, string text)

@@ -38,8 +38,9 @@ namespace iTunesAnalyze.Tests
         public void WritesNewTracksIntoTheLibraryFileAndItsPlaylists()
         {
             string path = WriteSample(true);
+            ParseLibrary parseLibrary = new ParseLibrary(path);
 
-            new ParseLibrary(path).WriteData(NewTracks(), iTunesType.Music);
+            parseLibrary.WriteData(NewTracks(), iTunesType.Music);
 
             Library library = new ParseLibrary().parse(new FileInfo(path));
             // New htim records go in right after the track list header.
@@ -53,6 +54,14 @@ namespace iTunesAnalyze.Tests
             Assert.Equal(new[] { 2 }, library.Playlists[3].Items);
             Assert.Equal(4, HtlmCount(library.hdr.fileData));
             Assert.Equal(TrailingPath, library.Path);
+
+            // A second call through the same instance writes on top of the first.
+            parseLibrary.WriteData(new List<Track> { new Track { Name = "New Three" } }, iTunesType.Music);
+
+            library = new ParseLibrary().parse(new FileInfo(path));
+            Assert.Equal(new[] { 5, 3, 4, 1, 2 }, library.Tracks.Select(t => t.Trackid));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, library.Playlists[0].Items);
+            Assert.Equal(5, HtlmCount(library.hdr.fileData));
         }
 
         [Fact]
