@@ -37,6 +37,7 @@ namespace iTunesLib
 
     public interface IITOperationStatus
     {
+        bool InProgress { get; }
         IITTrackCollection Tracks { get; }
     }
 
@@ -89,6 +90,8 @@ namespace iTunesLib
 
     class TrackList : List<IITTrack>, IITTrackCollection, IITOperationStatus
     {
+        // AddFiles has added every file before it returns.
+        public bool InProgress { get { return false; } }
         public IITTrackCollection Tracks { get { return this; } }
     }
 

@@ -49,6 +49,10 @@ namespace iTunesAnalyze.LibraryWriteData
 
 
             string iTunesMusicFolder = iTunesAppClass.GetiTunesMusicFolder();
+            if (string.IsNullOrEmpty(iTunesMusicFolder))
+            {
+                throw new Exception("iTunes Music Folder is not found!");
+            }
             string destFiles = "";
             List<string> filesChange = new List<string>();
             foreach (var sourceFilePath in Files)
@@ -281,6 +285,10 @@ namespace iTunesAnalyze.LibraryWriteData
                 IITOperationStatus opStatus;
                 object filesObject = filesPath;
                 opStatus = mainLibrary.AddFiles(ref filesObject);
+                while (opStatus != null && opStatus.InProgress)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
                 
                 
                 UpdatePlaylists();
@@ -636,6 +644,7 @@ namespace iTunesAnalyze.LibraryWriteData
             string iTunesXmlFile = "";
             CurrReg = OpenRegistryPath(Registry.CurrentUser, @"\software\microsoft\windows\currentversion\explorer\shell folders");
             string personalpath = CurrReg.GetValue("My Music").ToString();
+            CurrReg.Close();
             if (!Directory.Exists(personalpath)) return "";
             iTunesXmlFile = Path.Combine(personalpath, "iTunes\\iTunes Music Library.xml");
 
@@ -654,10 +663,14 @@ namespace iTunesAnalyze.LibraryWriteData
 
         private static RegistryKey OpenRegistryPath(RegistryKey root, string s)
         {
+            RegistryKey start = root;
             s = s.Remove(0, 1) + "\\";
             while (s.IndexOf("\\") != -1)
             {
+                RegistryKey parent = root;
                 root = root.OpenSubKey(s.Substring(0, s.IndexOf("\\")));
+                if (parent != start)
+                    parent.Close();
                 s = s.Remove(0, s.IndexOf("\\") + 1);
             }
             return root;
@@ -673,6 +686,9 @@ namespace iTunesAnalyze.LibraryWriteData
                 Marshal.FinalReleaseComObject(mainLibrary);
             if (itunesapp != null && Marshal.IsComObject(itunesapp))
                 Marshal.FinalReleaseComObject(itunesapp);
+            Playlists = null;
+            mainLibrary = null;
+            itunesapp = null;
         }
 
         private static void ClearMemoryObject(object obj)

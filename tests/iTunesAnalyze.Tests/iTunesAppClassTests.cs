@@ -88,7 +88,8 @@ namespace iTunesAnalyze.Tests
             app.FinshEvent += () => finished++;
 
             app.ImportFileToLibaray(files, "");
-            app.ImportFileToLibaray(files.Take(1).ToList(), "Imported " + folder);
+            // An import releases the link; getInstence makes it again.
+            iTunesAppClass.getInstence().ImportFileToLibaray(files.Take(1).ToList(), "Imported " + folder);
 
             Assert.Equal(new[] { files[0] + " 1/2", files[1] + " 2/2", files[0] + " 1/1" }, reported);
             Assert.Equal(2, finished);
@@ -203,11 +204,15 @@ namespace iTunesAnalyze.Tests
         }
 
         [Fact]
-        public void TheMusicFolderIsEmptyWithoutTheMusicLibraryXml()
+        public void NoFileIsCopiedWithoutTheMusicLibraryXml()
         {
             SetMyMusic();
+            string file = NewWav(NewFolder(), "lost.wav", null, null);
 
             Assert.Equal("", iTunesAppClass.GetiTunesMusicFolder());
+            // Without it, nothing is copied, not even under the working folder.
+            Assert.Throws<Exception>(() => iTunesAppClass.getInstence().CopyFileToDest(new[] { file }));
+            Assert.False(Directory.Exists("Unknown Artist"));
         }
     }
 }
