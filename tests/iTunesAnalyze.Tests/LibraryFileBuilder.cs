@@ -137,11 +137,7 @@ namespace iTunesAnalyze.Tests
 
         private static byte[] Chunk(string tag, string text)
         {
-            byte[] c = new byte[20 + text.Length];
-            Int(c, 0, c.Length);
-            Encoding.ASCII.GetBytes(tag).CopyTo(c, 4);
-            Encoding.ASCII.GetBytes(text).CopyTo(c, 20);
-            return c;
+            return Concat(Header(20 + text.Length, tag), new byte[12], Encoding.ASCII.GetBytes(text));
         }
 
         /// <summary>
