@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Xml.Serialization;
-using System.Timers;
 using ToolsHelper.SysLog;
 using iTunesAnalyze.Entity;
 using iTunesAnalyze.Diagnostics;
 using iTunesLib;
-using System.Resources;
 
 namespace iTunesAnalyze.LibraryAnalyze
 {
@@ -143,8 +140,6 @@ namespace iTunesAnalyze.LibraryAnalyze
                 // The library data is copied into a stream so each section can be read out by
                 // offset.
                 writeMemoryStream.Write(lib.hdr.fileData, 0, lib.hdr.fileData.Length);
-
-                string hexBuffer = Util.ByteToHexString(lib.hdr.fileData);
 
                 long firstPreHptimPos = 0;
 
@@ -532,8 +527,6 @@ namespace iTunesAnalyze.LibraryAnalyze
                         lib.hdr.write(bw, all.ToArray());
                     }
 
-                    string Aaa = Util.ByteToHexString(all.ToArray());
-
                     // Overwrites the original library with the temp copy; the next call parses it
                     // again.
                     bw.Close();
@@ -544,10 +537,6 @@ namespace iTunesAnalyze.LibraryAnalyze
                 else
                 {
                     throw new Exception("File has been damaged!");
-                }
-
-                if (Encoding.GetEncoding("iso-8859-1").GetBytes(path) != null)
-                {
                 }
 
                 GC.Collect();
@@ -1265,9 +1254,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             ms.Write(tmp, 0, tmp.Length);
 
-            byte[] tt = new byte[4];
-
-            tt = Util.GetBytes(trackid, 4);
+            byte[] tt = Util.GetBytes(trackid, 4);
 
             ms.Write(tt, 0, tt.Length);
 
@@ -1702,8 +1689,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                             }
                         case 103:
                             {
-                                byte[] podcastBytes = new byte[recordLength - start];
-                                podcastBytes = reader.ReadBytes(podcastBytes.Length);
+                                byte[] podcastBytes = reader.ReadBytes(recordLength - start);
 
                                 // A failed podcast parse is logged and swallowed. The bytes were
                                 // already read, so the walk stays aligned.
@@ -1834,9 +1820,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                             }
                         default:
                             {
-                                byte[] restdata = new byte[recordLength - start];
-
-                                reader.ReadBytes(restdata.Length);
+                                reader.ReadBytes(recordLength - start);
 
                                 break;
                             }
@@ -1917,7 +1901,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
         private bool readHdsm(BinaryReader reader, int length)
         {
-            int thing = Util.GetInt32(reader);
+            Util.GetInt32(reader);
             int id = Util.GetInt32(reader);
             // The 8 header bytes plus the two ints read leave length - 16 to the end of the
             // header.
@@ -1988,8 +1972,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
         private void readHptm(BinaryReader reader, int length)
         {
-            byte[] first = new byte[16];
-            first = reader.ReadBytes(first.Length);
+            reader.ReadBytes(16);
             // The track id sits at offset 24, after the 8 header bytes and 16 skipped bytes; the
             // seek then covers the rest of length.
             int trackID = Util.GetInt32(reader);	// the track id!
@@ -2040,7 +2023,7 @@ namespace iTunesAnalyze.LibraryAnalyze
           
             reader.BaseStream.Seek(16, SeekOrigin.Current);
 
-            int playcount2 = Util.GetInt32(reader);
+            Util.GetInt32(reader);
 
             int lastPlayed = Util.GetInt32(reader);
             track.Lastplaydate = lastPlayed;
@@ -2144,8 +2127,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
         private byte[] readPersistentId(BinaryReader reader)
         {
-            byte[] b = new byte[8];
-            b = reader.ReadBytes(b.Length);
+            byte[] b = reader.ReadBytes(8);
             if (!b.SequenceEqual(BLANK_ID))
             {
                 return b;
@@ -2189,13 +2171,11 @@ namespace iTunesAnalyze.LibraryAnalyze
         /// </summary>
         public static string readGenericHohm(BinaryReader reader)
         {
-            byte[] first = new byte[12];
-            first = reader.ReadBytes(12);
+            byte[] first = reader.ReadBytes(12);
             int length = Util.GetInt32(reader);
             expectZeroBytes(reader, 8, " in HOHM block");
             checkLength(reader, length);
-            byte[] name = new byte[length];
-            name = reader.ReadBytes(name.Length);
+            byte[] name = reader.ReadBytes(length);
             return ToString(name, first[11]);
         }
 
@@ -2221,8 +2201,7 @@ namespace iTunesAnalyze.LibraryAnalyze
         /// </summary>
         public static void expectZeroBytes(BinaryReader reader, int count, string where)
         {
-            byte[] zero = new byte[count];
-            zero = reader.ReadBytes(zero.Length);
+            byte[] zero = reader.ReadBytes(count);
 
             for (int i = 0; i < zero.Length; i++)
             {
