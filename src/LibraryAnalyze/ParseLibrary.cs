@@ -352,7 +352,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                         cult = playlistTrackBytesAllLengt,
                         culs = trackBytesCounts;
 
-                    byte[] totalUpdateBytesOfBtsl = new byte[4];
+                    byte[] storedLengthBytes = new byte[4];
 
                     for (int j = 0; j < 4; j++)
                     {
@@ -362,130 +362,130 @@ namespace iTunesAnalyze.LibraryAnalyze
                         // the number of new items. For example, 3 new tracks add 228 (3 × 76) and
                         // 3. There is no catch here, so an absent hpim keyed "0" leaves totalBytes
                         // empty and this indexing throws.
-                        totalUpdateBytesOfBtsl[j] = totalBytes[totalPreHpimPos - preFileDataBytes.Length + 8 + j];
+                        storedLengthBytes[j] = totalBytes[totalPreHpimPos - preFileDataBytes.Length + 8 + j];
                     }
 
-                    byte[] totalUpdateBytesOfBdsl = new byte[4];
+                    byte[] storedCountBytes = new byte[4];
 
                     for (int j = 0; j < 4; ++j)
                     {
-                        totalUpdateBytesOfBdsl[j] = totalBytes[totalPreHpimPos - preFileDataBytes.Length + 16 + j];
+                        storedCountBytes[j] = totalBytes[totalPreHpimPos - preFileDataBytes.Length + 16 + j];
                     }
 
-                    curt += Util.GetInt32(totalUpdateBytesOfBtsl);
+                    curt += Util.GetInt32(storedLengthBytes);
 
-                    curs += Util.GetInt32(totalUpdateBytesOfBdsl);
+                    curs += Util.GetInt32(storedCountBytes);
 
                     // With no hpim keyed 204, recentlyBytes is empty, the indexing throws and the
                     // empty catch leaves that section unchanged. The write-back below behaves the
                     // same way.
                     try
                     {
-                        totalUpdateBytesOfBtsl = new byte[4];
+                        storedLengthBytes = new byte[4];
 
                         for (int j = 0; j < 4; j++)
                         {
-                            totalUpdateBytesOfBtsl[j] =
+                            storedLengthBytes[j] =
                                 recentlyBytes[
                                     recentlyPreHpimPos - preFileDataBytes.Length - totalBytes.Length + 8 + j];
                         }
 
-                        totalUpdateBytesOfBdsl = new byte[4];
+                        storedCountBytes = new byte[4];
 
                         for (int j = 0; j < 4; ++j)
                         {
-                            totalUpdateBytesOfBdsl[j] =
+                            storedCountBytes[j] =
                                 recentlyBytes[
                                     recentlyPreHpimPos - preFileDataBytes.Length - totalBytes.Length + 16 + j];
                         }
 
-                        curts += Util.GetInt32(totalUpdateBytesOfBtsl);
+                        curts += Util.GetInt32(storedLengthBytes);
 
-                        curss += Util.GetInt32(totalUpdateBytesOfBdsl);
+                        curss += Util.GetInt32(storedCountBytes);
                     }
                     catch
                     {
                     }
 
                     // The category section has no catch, so an hpim keyed by itt must exist.
-                    totalUpdateBytesOfBtsl = new byte[4];
+                    storedLengthBytes = new byte[4];
 
                     for (int j = 0; j < 4; j++)
                     {
-                        totalUpdateBytesOfBtsl[j] =
+                        storedLengthBytes[j] =
                             categoryBytes[
                                 categoryPreHpimPos - preFileDataBytes.Length - totalBytes.Length -
                                 recentlyBytes.Length + 8 + j];
                     }
 
-                    totalUpdateBytesOfBdsl = new byte[4];
+                    storedCountBytes = new byte[4];
 
                     for (int j = 0; j < 4; ++j)
                     {
-                        totalUpdateBytesOfBdsl[j] =
+                        storedCountBytes[j] =
                             categoryBytes[
                                 categoryPreHpimPos - preFileDataBytes.Length - totalBytes.Length -
                                 recentlyBytes.Length + 16 + j];
                     }
 
-                    cult += Util.GetInt32(totalUpdateBytesOfBtsl);
+                    cult += Util.GetInt32(storedLengthBytes);
 
-                    culs += Util.GetInt32(totalUpdateBytesOfBdsl);
+                    culs += Util.GetInt32(storedCountBytes);
 
-                    byte[] updateBtyes = Util.GetBytes(curt, 4);
+                    byte[] newLengthBytes = Util.GetBytes(curt, 4);
 
-                    byte[] updateSpyes = Util.GetBytes(curs, 4);
+                    byte[] newCountBytes = Util.GetBytes(curs, 4);
 
-                    for (int j = 0; j < updateBtyes.Length; j++)
+                    for (int j = 0; j < newLengthBytes.Length; j++)
                     {
-                        totalBytes[totalPreHpimPos - preFileDataBytes.Length + 8 + j] = updateBtyes[j];
+                        totalBytes[totalPreHpimPos - preFileDataBytes.Length + 8 + j] = newLengthBytes[j];
                     }
 
-                    for (int j = 0; j < updateSpyes.Length; j++)
+                    for (int j = 0; j < newCountBytes.Length; j++)
                     {
-                        totalBytes[totalPreHpimPos - preFileDataBytes.Length + 16 + j] = updateSpyes[j];
+                        totalBytes[totalPreHpimPos - preFileDataBytes.Length + 16 + j] = newCountBytes[j];
                     }
 
                     try
                     {
-                        updateBtyes = Util.GetBytes(curts, 4);
+                        newLengthBytes = Util.GetBytes(curts, 4);
 
-                        updateSpyes = Util.GetBytes(curss, 4);
+                        newCountBytes = Util.GetBytes(curss, 4);
 
-                        for (int j = 0; j < updateBtyes.Length; j++)
+                        for (int j = 0; j < newLengthBytes.Length; j++)
                         {
                             recentlyBytes[
                                 recentlyPreHpimPos - preFileDataBytes.Length - totalBytes.Length + 8 + j] =
-                                updateBtyes[j];
+                                newLengthBytes[j];
                         }
 
-                        for (int j = 0; j < updateSpyes.Length; j++)
+                        for (int j = 0; j < newCountBytes.Length; j++)
                         {
                             recentlyBytes[
                                 recentlyPreHpimPos - preFileDataBytes.Length - totalBytes.Length + 16 + j] =
-                                updateSpyes[j];
+                                newCountBytes[j];
                         }
                     }
                     catch
                     {
                     }
 
-                    updateBtyes = Util.GetBytes(cult, 4);
+                    newLengthBytes = Util.GetBytes(cult, 4);
 
-                    updateSpyes = Util.GetBytes(culs, 4);
+                    newCountBytes = Util.GetBytes(culs, 4);
 
-                    for (int j = 0; j < updateBtyes.Length; j++)
+                    for (int j = 0; j < newLengthBytes.Length; j++)
                     {
                         categoryBytes[
                             categoryPreHpimPos - preFileDataBytes.Length - totalBytes.Length -
-                            recentlyBytes.Length + 8 + j] = updateBtyes[j];
+                            recentlyBytes.Length + 8 + j] = newLengthBytes[j];
                     }
 
-                    for (int j = 0; j < updateSpyes.Length; j++)
+                    for (int j = 0; j < newCountBytes.Length; j++)
                     {
                         categoryBytes[
                             categoryPreHpimPos - preFileDataBytes.Length - totalBytes.Length -
-                            recentlyBytes.Length + 16 + j] = updateSpyes[j];
+                            recentlyBytes.Length + 16 + j] = newCountBytes[j];
                     }
 
                     MemoryStream all = new MemoryStream();
@@ -653,10 +653,10 @@ namespace iTunesAnalyze.LibraryAnalyze
             htimBytes.Write(htimSubCountsByte, 0, htimSubCountsByte.Length);
 
             // Offset 16, where readHtim takes the track id from.
-            int iDOfBtim = track.Trackid;
-            byte[] iDOfBtimByte = Util.GetBytes(iDOfBtim, 4);
+            int trackId = track.Trackid;
+            byte[] trackIdBytes = Util.GetBytes(trackId, 4);
 
-            htimBytes.Write(iDOfBtimByte, 0, iDOfBtimByte.Length);
+            htimBytes.Write(trackIdBytes, 0, trackIdBytes.Length);
 
             int four = 1;
 
@@ -667,21 +667,21 @@ namespace iTunesAnalyze.LibraryAnalyze
             // These gaps keep every field at the offset readHtim reads it from: date modified 32,
             // size 36, total time 40, year 54, bitrate 58, sample rate 60, play count 76, last
             // played 100, rating 108, date added 120, persistent id 128, album persistent id 300.
-            byte[] elevenBytegroup = new byte[8];
+            byte[] zeroBytes = new byte[8];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             // Dates are held as decimal text in Track. Non-numeric text makes Convert.ToInt32
             // throw; empty text gives 0.
-            int rightDate = string.IsNullOrEmpty(track.Datemodified) ? 0 : Convert.ToInt32(track.Datemodified);
-            byte[] rightDateBytes = Util.GetBytes(rightDate, 4);
+            int dateModified = string.IsNullOrEmpty(track.Datemodified) ? 0 : Convert.ToInt32(track.Datemodified);
+            byte[] dateModifiedBytes = Util.GetBytes(dateModified, 4);
 
-            htimBytes.Write(rightDateBytes, 0, rightDateBytes.Length);
+            htimBytes.Write(dateModifiedBytes, 0, dateModifiedBytes.Length);
 
             int size = track.Size;
 
@@ -694,14 +694,14 @@ namespace iTunesAnalyze.LibraryAnalyze
             byte[] totalTimeByte = Util.GetBytes(totalTime, 4);
             htimBytes.Write(totalTimeByte, 0, totalTimeByte.Length);
 
-            elevenBytegroup = new byte[10];
+            zeroBytes = new byte[10];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             int year = track.Year;
 
@@ -709,20 +709,20 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(yearBytes, 0, yearBytes.Length);
 
-            elevenBytegroup = new byte[2];
+            zeroBytes = new byte[2];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
             
-            int eightteen = track.Bitrate;
+            int bitrate = track.Bitrate;
             
-            byte[] eightteenByte = Util.GetBytes(eightteen, 2);
+            byte[] bitrateBytes = Util.GetBytes(bitrate, 2);
 
-            htimBytes.Write(eightteenByte, 0, eightteenByte.Length);
+            htimBytes.Write(bitrateBytes, 0, bitrateBytes.Length);
 
             int sampleRate = track.Samplerate;
 
@@ -730,28 +730,28 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(sampleRateByte, 0, sampleRateByte.Length);
 
-            elevenBytegroup = new byte[14];
+            zeroBytes = new byte[14];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             int playCount = track.Playcount;
             byte[] playCountBytes = Util.GetBytes(playCount, 4);
 
             htimBytes.Write(playCountBytes, 0, playCountBytes.Length);
 
-            elevenBytegroup = new byte[20];
+            zeroBytes = new byte[20];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             int lastPlayDate = (int)track.Lastplaydate;
 
@@ -759,14 +759,14 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(lastPlayDateBytes, 0, lastPlayDateBytes.Length);
 
-            elevenBytegroup = new byte[4];
+            zeroBytes = new byte[4];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             int rating = track.Rating;
 
@@ -775,14 +775,14 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(ratingBytes, 0, ratingBytes.Length);
 
-            elevenBytegroup = new byte[11];
+            zeroBytes = new byte[11];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             int dateAdded = string.IsNullOrEmpty(track.Dateadded) ? 0 : Convert.ToInt32(track.Dateadded);
 
@@ -790,14 +790,14 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             htimBytes.Write(dateAddedBytes, 0, dateAddedBytes.Length);
 
-            elevenBytegroup = new byte[4];
+            zeroBytes = new byte[4];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             // The id is written only when its ISO-8859-1 bytes number exactly 8, matching how
             // readHtim decoded it; anything else leaves the field zero.
@@ -811,33 +811,33 @@ namespace iTunesAnalyze.LibraryAnalyze
             }
             else
             {
-                elevenBytegroup = new byte[8];
+                zeroBytes = new byte[8];
 
-                for (int i = 0; i < elevenBytegroup.Length; i++)
+                for (int i = 0; i < zeroBytes.Length; i++)
                 {
-                    elevenBytegroup[i] = 0;
+                    zeroBytes[i] = 0;
                 }
 
-                htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+                htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
             }
 
-            elevenBytegroup = new byte[20];
+            zeroBytes = new byte[20];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
-            elevenBytegroup = new byte[144];
+            zeroBytes = new byte[144];
 
-            for (int i = 0; i < elevenBytegroup.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                elevenBytegroup[i] = 0;
+                zeroBytes[i] = 0;
             }
 
-            htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+            htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
 
             // Must be null or exactly 8 bytes; any other length throws.
             if (track.AlbumPersistentid != null)
@@ -855,14 +855,14 @@ namespace iTunesAnalyze.LibraryAnalyze
             }
             else
             {
-                elevenBytegroup = new byte[8];
+                zeroBytes = new byte[8];
 
-                for (int i = 0; i < elevenBytegroup.Length; i++)
+                for (int i = 0; i < zeroBytes.Length; i++)
                 {
-                    elevenBytegroup[i] = 0;
+                    zeroBytes[i] = 0;
                 }
 
-                htimBytes.Write(elevenBytegroup, 0, elevenBytegroup.Length);
+                htimBytes.Write(zeroBytes, 0, zeroBytes.Length);
             }
 
             // Pads the header out to len. 308 fixed bytes (156 + 152) are written above, so len
@@ -906,13 +906,13 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             String type = "hohm";
 
-            char[] icstr = type.ToCharArray();
+            char[] tagChars = type.ToCharArray();
 
-            byte[] ichrs = new byte[4];
+            byte[] tagBytes = new byte[4];
 
-            for (int i = 0; i < icstr.Length; ++i)
+            for (int i = 0; i < tagChars.Length; ++i)
             {
-                ichrs[i] = (byte)icstr[i];
+                tagBytes[i] = (byte)tagChars[i];
             }
 
             int length = 24;
@@ -921,7 +921,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             int recLength = 0;
 
-            byte[] hohmbyte = Util.GetBytes(hohmType, 4);
+            byte[] typeBytes = Util.GetBytes(hohmType, 4);
 
             switch (hohmType)
             {
@@ -934,7 +934,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                         // Null fields become empty strings, so the record is still written.
                         string name = ((Track)source).Name != null ? ((Track)source).Name.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, name);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, name);
 
                         break;
                     }
@@ -943,7 +943,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                         string album = ((Track)source).Album != null ? ((Track)source).Album.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, album);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, album);
 
                         break;
                     }
@@ -951,7 +951,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string artist = (((Track)source).Artist != null) ? ((Track)source).Artist.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, artist);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artist);
 
                         break;
                     }
@@ -959,7 +959,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string genre = ((Track)source).Genre != null ? ((Track)source).Genre.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, genre);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, genre);
 
                         break;
                     }
@@ -967,7 +967,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string kind = ((Track)source).Kind != null ? ((Track)source).Kind.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, kind);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, kind);
 
                         break;
                     }
@@ -975,7 +975,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string localurl = ((Track)source).Localurl != null ? ((Track)source).Localurl.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, localurl);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, localurl);
 
                         break;
                     }
@@ -983,7 +983,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string location = ((Track)source).Location != null ? ((Track)source).Location.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, location);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, location);
 
                         break;
                     }
@@ -1002,19 +1002,19 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                         byte[] urlBytes = Util.GetBytes(1, 4);
 
-                        byte[] kk = new byte[4];
+                        byte[] zeroBytes = new byte[4];
 
-                        for (int i = 0; i < kk.Length; i++)
+                        for (int i = 0; i < zeroBytes.Length; i++)
                         {
-                            kk[i] = 0;
+                            zeroBytes[i] = 0;
                         }
 
-                        hohm.Write(ichrs, 0, ichrs.Length);
+                        hohm.Write(tagBytes, 0, tagBytes.Length);
                         hohm.Write(lengthBytes, 0, lengthBytes.Length);
                         hohm.Write(recLengthBytes, 0, recLengthBytes.Length);
-                        hohm.Write(hohmbyte, 0, hohmbyte.Length);
+                        hohm.Write(typeBytes, 0, typeBytes.Length);
                         hohm.Write(urlBytes, 0, urlBytes.Length);
-                        hohm.Write(kk, 0, kk.Length);
+                        hohm.Write(zeroBytes, 0, zeroBytes.Length);
                         hohm.Write(urlB, 0, urlB.Length);
 
                         break;
@@ -1023,7 +1023,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string podcasturl = ((Track)source).Podcasturl != null ? ((Track)source).Podcasturl.ToString() : "";
                         
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, podcasturl);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, podcasturl);
 
                         break;
                     }
@@ -1031,7 +1031,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string name = ((Playlist)source).Name != null ? ((Playlist)source).Name.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, name);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, name);
 
                         break;
                     }
@@ -1039,7 +1039,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string keywords = ((Track)source).Ituneskeywords != null ? ((Track)source).Ituneskeywords.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, keywords);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, keywords);
 
                         break;
                     }
@@ -1047,7 +1047,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string subtitle = ((Track)source).Itunessubtitle != null ? ((Track)source).Itunessubtitle.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, subtitle);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, subtitle);
 
                         break;
                     }
@@ -1055,7 +1055,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string summary = ((Track)source).Summary != null ? ((Track)source).Summary.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, summary);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, summary);
 
                         break;
                     }
@@ -1079,10 +1079,10 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                         byte[] recLengthBytes = Util.GetBytes(recLength, 4);
 
-                        hohm.Write(ichrs, 0, ichrs.Length);
+                        hohm.Write(tagBytes, 0, tagBytes.Length);
                         hohm.Write(lengthBytes, 0, lengthBytes.Length);
                         hohm.Write(recLengthBytes, 0, recLengthBytes.Length);
-                        hohm.Write(hohmbyte, 0, hohmbyte.Length);
+                        hohm.Write(typeBytes, 0, typeBytes.Length);
                         hohm.Write(sc, 0, sc.Length);
                         hohm.Write(smartcriteria, 0, smartcriteria.Length);
 
@@ -1102,10 +1102,10 @@ namespace iTunesAnalyze.LibraryAnalyze
                         recLength = smartinfo.Length + 24;
                         byte[] recLengthBytes = Util.GetBytes(recLength, 4);
 
-                        hohm.Write(ichrs, 0, ichrs.Length);
+                        hohm.Write(tagBytes, 0, tagBytes.Length);
                         hohm.Write(lengthBytes, 0, lengthBytes.Length);
                         hohm.Write(recLengthBytes, 0, recLengthBytes.Length);
-                        hohm.Write(hohmbyte, 0, hohmbyte.Length);
+                        hohm.Write(typeBytes, 0, typeBytes.Length);
                         hohm.Write(si, 0, si.Length);
                         hohm.Write(smartinfo, 0, smartinfo.Length);
 
@@ -1114,9 +1114,9 @@ namespace iTunesAnalyze.LibraryAnalyze
                 case 305:
                     {
                         // No null guard here: a null Podcasturl throws in WriteGenericHohm.
-                        string puul = ((Podcast)source).Podcasturl;
+                        string podcastUrl = ((Podcast)source).Podcasturl;
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, puul);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, podcastUrl);
 
                         break;
                     }
@@ -1125,7 +1125,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                         // Here source must be the string itself.
                         string str = (string)source;
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, str);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, str);
 
                         break;
                     }
@@ -1133,7 +1133,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string podcastTitle = ((Podcast)source).Podcasttitle != null ? ((Podcast)source).Podcasttitle.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, podcastTitle);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, podcastTitle);
 
                         break;
                     }
@@ -1141,7 +1141,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string artworkArtist = ((Artwork)source).Artist != null ? ((Artwork)source).Artist.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, artworkArtist);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artworkArtist);
 
                         break;
                     }
@@ -1149,7 +1149,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     {
                         string artworkTitle = ((Artwork)source).Apptitle != null ? ((Artwork)source).Apptitle.ToString() : "";
 
-                        GetHOHMData(ref hohm, ichrs, lengthBytes, recLength, hohmbyte, artworkTitle);
+                        GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artworkTitle);
 
                         break;
                     }
@@ -1159,10 +1159,9 @@ namespace iTunesAnalyze.LibraryAnalyze
     
     
         /// <summary>
-        /// Callers pass the "hohm" tag bytes as hohmbyte and the field type as ht. The recLength
-        /// argument is replaced by the computed total.
+        /// The recLength argument is replaced by the computed total.
         /// </summary>
-        private void GetHOHMData(ref MemoryStream hohm, byte[] hohmbyte, byte[] lengthbyte, int recLength, byte[] ht, string name)
+        private void GetHOHMData(ref MemoryStream hohm, byte[] tagBytes, byte[] lengthbyte, int recLength, byte[] typeBytes, string name)
         {
             byte[] nameByte = WriteGenericHohm(name);
 
@@ -1172,10 +1171,10 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             byte[] recLengthBytes = Util.GetBytes(recLength, 4);
             
-            hohm.Write(hohmbyte, 0, hohmbyte.Length);
+            hohm.Write(tagBytes, 0, tagBytes.Length);
             hohm.Write(lengthbyte, 0, lengthbyte.Length);
             hohm.Write(recLengthBytes, 0, recLengthBytes.Length);
-            hohm.Write(ht, 0, ht.Length);
+            hohm.Write(typeBytes, 0, typeBytes.Length);
             hohm.Write(nameByte, 0, nameByte.Length);
         }
 
@@ -1189,31 +1188,31 @@ namespace iTunesAnalyze.LibraryAnalyze
         public byte[] WriteGenericHohm(string str)
         {
             byte[] re = null;
-            byte[] zero = new byte[12];
-            for (int i = 0; i < zero.Length; i++)
+            byte[] flagBytes = new byte[12];
+            for (int i = 0; i < flagBytes.Length; i++)
             {
-                zero[i] = 0;
+                flagBytes[i] = 0;
             }
-            zero[11] = 1;
+            flagBytes[11] = 1;
             byte[] strbytes = Encoding.GetEncoding("utf-16be").GetBytes(str);
             int length = strbytes.Length;
 
             byte[] lengthbytes = Util.GetBytes(length, 4);
 
-            byte[] kk = new byte[8];
+            byte[] zeroBytes = new byte[8];
 
-            for (int i = 0; i < kk.Length; i++)
+            for (int i = 0; i < zeroBytes.Length; i++)
             {
-                kk[i] = 0;
+                zeroBytes[i] = 0;
             }
 
             // 12 + 4 + 8 + text bytes, so "Song" gives 32.
-            int totalLen = zero.Length + lengthbytes.Length + 8 + strbytes.Length;
+            int totalLen = flagBytes.Length + lengthbytes.Length + zeroBytes.Length + strbytes.Length;
             re = new byte[totalLen];
-            System.Array.Copy(zero, 0, re, 0, zero.Length);
-            System.Array.Copy(lengthbytes, 0, re, zero.Length, lengthbytes.Length);
-            System.Array.Copy(kk, 0, re, zero.Length + lengthbytes.Length, kk.Length);
-            System.Array.Copy(strbytes, 0, re, zero.Length + lengthbytes.Length + kk.Length, strbytes.Length);
+            System.Array.Copy(flagBytes, 0, re, 0, flagBytes.Length);
+            System.Array.Copy(lengthbytes, 0, re, flagBytes.Length, lengthbytes.Length);
+            System.Array.Copy(zeroBytes, 0, re, flagBytes.Length + lengthbytes.Length, zeroBytes.Length);
+            System.Array.Copy(strbytes, 0, re, flagBytes.Length + lengthbytes.Length + zeroBytes.Length, strbytes.Length);
 
             return re;
         }
@@ -1228,16 +1227,16 @@ namespace iTunesAnalyze.LibraryAnalyze
         {
             String type = "hptm";
     
-            char[] htimRecordChars = type.ToCharArray();
+            char[] hptmRecordChars = type.ToCharArray();
 
-            byte[] htimRecordBytes = new byte[4];
+            byte[] hptmRecordBytes = new byte[4];
 
-            for(int i=0; i < htimRecordChars.Length ; i++)
+            for(int i=0; i < hptmRecordChars.Length ; i++)
             {
-                htimRecordBytes[i] = (byte) htimRecordChars[i];
+                hptmRecordBytes[i] = (byte) hptmRecordChars[i];
             }
 
-            ms.Write(htimRecordBytes, 0, htimRecordBytes.Length);
+            ms.Write(hptmRecordBytes, 0, hptmRecordBytes.Length);
             
             int len = 76;
             byte[] lenByte = Util.GetBytes(len, 4);
@@ -1254,9 +1253,9 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             ms.Write(tmp, 0, tmp.Length);
 
-            byte[] tt = Util.GetBytes(trackid, 4);
+            byte[] trackIdBytes = Util.GetBytes(trackid, 4);
 
-            ms.Write(tt, 0, tt.Length);
+            ms.Write(trackIdBytes, 0, trackIdBytes.Length);
 
             // Sized from ms.Length, so ms must be empty on entry.
             tmp = new byte[76 - (int)ms.Length];
@@ -1521,10 +1520,10 @@ namespace iTunesAnalyze.LibraryAnalyze
                                 // start is 24 here: 16 header bytes, the int and 4 zero bytes. The
                                 // rest is the URL, decoded by guessEncoding because it carries no
                                 // encoding flag.
-                                byte[] track19Byte = new byte[recordLength - start];
-                                track19Byte = reader.ReadBytes(track19Byte.Length);
+                                byte[] urlBytes = new byte[recordLength - start];
+                                urlBytes = reader.ReadBytes(urlBytes.Length);
 
-                                String urlname = ToString(track19Byte);
+                                String urlname = ToString(urlBytes);
 
                                 if (this.currentTrack == null)
                                 {
@@ -1650,8 +1649,8 @@ namespace iTunesAnalyze.LibraryAnalyze
                                 expectZeroBytes(reader, 8);
                                 // 16 header bytes plus 8 zero bytes come before the data. With no
                                 // current playlist, the data is read and dropped.
-                                byte[] track101Byte = new byte[recordLength - start - 8];
-                                track101Byte = reader.ReadBytes(track101Byte.Length);
+                                byte[] smartcriteria = new byte[recordLength - start - 8];
+                                smartcriteria = reader.ReadBytes(smartcriteria.Length);
 
                                 if (this.currentPlaylist != null && this.currentPlaylist.Smartcriteria != null)
                                 {
@@ -1660,7 +1659,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                                 if (this.currentPlaylist != null)
                                 {
-                                    this.currentPlaylist.Smartcriteria = track101Byte;
+                                    this.currentPlaylist.Smartcriteria = smartcriteria;
                                 }
 
                                 start = recordLength;
@@ -1670,8 +1669,8 @@ namespace iTunesAnalyze.LibraryAnalyze
                         case 102:
                             {
                                 expectZeroBytes(reader, 8);
-                                byte[] track102Byte = new byte[recordLength - start - 8];
-                                track102Byte = reader.ReadBytes(track102Byte.Length);
+                                byte[] smartinfo = new byte[recordLength - start - 8];
+                                smartinfo = reader.ReadBytes(smartinfo.Length);
 
                                 if (this.currentPlaylist != null && this.currentPlaylist.Smartinfo != null)
                                 {
@@ -1680,7 +1679,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
                                 if (this.currentPlaylist != null)
                                 {
-                                    this.currentPlaylist.Smartinfo = track102Byte;
+                                    this.currentPlaylist.Smartinfo = smartinfo;
                                 }
 
                                 start = recordLength;
@@ -1758,9 +1757,9 @@ namespace iTunesAnalyze.LibraryAnalyze
                             {
                                 // Needs the latest htim or haim to have been a haim; after an htim
                                 // the cast to Podcast throws.
-                                string pucaUrl = readGenericHohm(reader);
+                                string podcastUrl = readGenericHohm(reader);
 
-                                ((Podcast)this.currentTrack).Podcasturl = pucaUrl;
+                                ((Podcast)this.currentTrack).Podcasturl = podcastUrl;
 
                                 start = recordLength;
 
@@ -1768,9 +1767,9 @@ namespace iTunesAnalyze.LibraryAnalyze
                             }
                         case 400:
                             {
-                                string autohr = readGenericHohm(reader);
+                                string author = readGenericHohm(reader);
 
-                                ((Podcast)this.currentTrack).addPodcastAuthor(autohr);
+                                ((Podcast)this.currentTrack).addPodcastAuthor(author);
 
                                 start = recordLength;
 
@@ -1998,8 +1997,8 @@ namespace iTunesAnalyze.LibraryAnalyze
             Track track = new Track();
             track.Trackid = trackId;
             reader.BaseStream.Seek(8, SeekOrigin.Current);
-            int rightDateModified = Util.GetInt32(reader);
-            track.Datemodified = rightDateModified.ToString();
+            int dateModified = Util.GetInt32(reader);
+            track.Datemodified = dateModified.ToString();
           
             int size = Util.GetInt32(reader);
             track.Size = size;
