@@ -557,7 +557,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             try
             {
-                len = ((from ir in this.diagnostics where ir.Type == "htim" select ir)).First().Length;
+                len = (from ir in this.diagnostics where ir.Type == "htim" select ir).First().Length;
             }
             catch
             {
@@ -801,7 +801,7 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             // The id is written only when its ISO-8859-1 bytes number exactly 8, matching how
             // readHtim decoded it; anything else leaves the field zero.
-            string persistentId = null != track.Persistentid ? track.Persistentid.ToString() : "";
+            string persistentId = track.Persistentid ?? "";
 
             byte[] persBytes = Encoding.GetEncoding("iso-8859-1").GetBytes(persistentId);
 
@@ -932,7 +932,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                 case 2:
                     {
                         // Null fields become empty strings, so the record is still written.
-                        string name = ((Track)source).Name != null ? ((Track)source).Name.ToString() : "";
+                        string name = ((Track)source).Name ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, name);
 
@@ -941,7 +941,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                 case 3:
                     {
 
-                        string album = ((Track)source).Album != null ? ((Track)source).Album.ToString() : "";
+                        string album = ((Track)source).Album ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, album);
 
@@ -949,7 +949,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 4:
                     {
-                        string artist = (((Track)source).Artist != null) ? ((Track)source).Artist.ToString() : "";
+                        string artist = ((Track)source).Artist ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artist);
 
@@ -957,7 +957,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 5:
                     {
-                        string genre = ((Track)source).Genre != null ? ((Track)source).Genre.ToString() : "";
+                        string genre = ((Track)source).Genre ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, genre);
 
@@ -965,7 +965,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 6:
                     {
-                        string kind = ((Track)source).Kind != null ? ((Track)source).Kind.ToString() : "";
+                        string kind = ((Track)source).Kind ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, kind);
 
@@ -973,7 +973,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 11:
                     {
-                        string localurl = ((Track)source).Localurl != null ? ((Track)source).Localurl.ToString() : "";
+                        string localurl = ((Track)source).Localurl ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, localurl);
 
@@ -981,7 +981,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 13:
                     {
-                        string location = ((Track)source).Location != null ? ((Track)source).Location.ToString() : "";
+                        string location = ((Track)source).Location ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, location);
 
@@ -989,7 +989,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 19:
                     {
-                        string url = ((Track)source).Url != null ? ((Track)source).Url.ToString() : "";
+                        string url = ((Track)source).Url ?? "";
 
                         // The URL payload is raw UTF-16BE without the generic string header. The
                         // total is 16 header bytes, a 1, 4 zero bytes and the text, hence +24.
@@ -1021,7 +1021,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 37:
                     {
-                        string podcasturl = ((Track)source).Podcasturl != null ? ((Track)source).Podcasturl.ToString() : "";
+                        string podcasturl = ((Track)source).Podcasturl ?? "";
                         
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, podcasturl);
 
@@ -1029,7 +1029,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 100:
                     {
-                        string name = ((Playlist)source).Name != null ? ((Playlist)source).Name.ToString() : "";
+                        string name = ((Playlist)source).Name ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, name);
 
@@ -1037,7 +1037,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 23:
                     {
-                        string keywords = ((Track)source).Ituneskeywords != null ? ((Track)source).Ituneskeywords.ToString() : "";
+                        string keywords = ((Track)source).Ituneskeywords ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, keywords);
 
@@ -1045,7 +1045,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 18:
                     {
-                        string subtitle = ((Track)source).Itunessubtitle != null ? ((Track)source).Itunessubtitle.ToString() : "";
+                        string subtitle = ((Track)source).Itunessubtitle ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, subtitle);
 
@@ -1053,7 +1053,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 22:
                     {
-                        string summary = ((Track)source).Summary != null ? ((Track)source).Summary.ToString() : "";
+                        string summary = ((Track)source).Summary ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, summary);
 
@@ -1131,7 +1131,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 300:
                     {
-                        string podcastTitle = ((Podcast)source).Podcasttitle != null ? ((Podcast)source).Podcasttitle.ToString() : "";
+                        string podcastTitle = ((Podcast)source).Podcasttitle ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, podcastTitle);
 
@@ -1139,7 +1139,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 301:
                     {
-                        string artworkArtist = ((Artwork)source).Artist != null ? ((Artwork)source).Artist.ToString() : "";
+                        string artworkArtist = ((Artwork)source).Artist ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artworkArtist);
 
@@ -1147,7 +1147,7 @@ namespace iTunesAnalyze.LibraryAnalyze
                     }
                 case 306:
                     {
-                        string artworkTitle = ((Artwork)source).Apptitle != null ? ((Artwork)source).Apptitle.ToString() : "";
+                        string artworkTitle = ((Artwork)source).Apptitle ?? "";
 
                         GetHOHMData(ref hohm, tagBytes, lengthBytes, recLength, typeBytes, artworkTitle);
 
@@ -1258,7 +1258,7 @@ namespace iTunesAnalyze.LibraryAnalyze
             ms.Write(trackIdBytes, 0, trackIdBytes.Length);
 
             // Sized from ms.Length, so ms must be empty on entry.
-            tmp = new byte[76 - (int)ms.Length];
+            tmp = new byte[len - (int)ms.Length];
 
             for (int i = 0; i < tmp.Length; i++)
             {
@@ -2070,7 +2070,7 @@ namespace iTunesAnalyze.LibraryAnalyze
             }
 
             // Skips the rest of the header so the next pass starts at the first child hohm.
-            reader.BaseStream.Seek((int)tempLen, SeekOrigin.Current);
+            reader.BaseStream.Seek(tempLen, SeekOrigin.Current);
 
             tracks.Add(track);
 

@@ -425,7 +425,7 @@ namespace iTunesAnalyze.LibraryWriteData
                                 LogMessager.WriteDebug(string.Format("{0} is exsit in iTunes", itensPlaylist.Name));
                                 foreach (var ifd in ImportFileDiscribleList)
                                 {
-                                    exsitfile = (itensPlaylist.Items.Where(p => p == ifd.TrackID).Count() > 0) ? true : false;
+                                    exsitfile = itensPlaylist.Items.Where(p => p == ifd.TrackID).Count() > 0;
                                     if (!exsitfile)
                                     {
                                         toimport_paths.Add(ifd.DestFilePath);
@@ -651,7 +651,7 @@ namespace iTunesAnalyze.LibraryWriteData
 
             if (File.Exists(iTunesXmlFile))
             {
-                Dictionary<string, object> resultDic = (Dictionary<string, object>)(PListReadWrite.readPlist(iTunesXmlFile));
+                Dictionary<string, object> resultDic = PListReadWrite.readPlist(iTunesXmlFile);
                 result = resultDic["Music Folder"].ToString().Replace("%20", " ").Remove(0, "file://localhost/".Length).Replace("/", "\\");
             }
             else
