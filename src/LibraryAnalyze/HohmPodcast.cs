@@ -31,9 +31,9 @@ namespace iTunesAnalyze.LibraryAnalyze
             {
                 return null;
             }
-            string _url;
-            string _link;
-            string _aurl;
+            string url;
+            string link;
+            string aurl;
             int prechunkLen = Util.GetInt32(reader);
 
 
@@ -48,7 +48,7 @@ namespace iTunesAnalyze.LibraryAnalyze
             byte[] buf = new byte[prechunkLen];
 
             buf = reader.ReadBytes(prechunkLen);
-            _url = ToString(buf);
+            url = ToString(buf);
 
 
             reader.BaseStream.Seek(12 + 4 + 4 + 16 + 24, SeekOrigin.Current);
@@ -66,7 +66,7 @@ namespace iTunesAnalyze.LibraryAnalyze
             buf = new byte[prechunkLen];
 
             buf = reader.ReadBytes(prechunkLen);
-            _link = ToString(buf);
+            link = ToString(buf);
 
 
             prechunkLen = Util.GetInt32(reader);
@@ -102,8 +102,8 @@ namespace iTunesAnalyze.LibraryAnalyze
 
             buf = new byte[prechunkLen];
             buf = reader.ReadBytes(prechunkLen);
-            _aurl = ToString(buf);
-            return new HohmPodcast( _url, _link, _aurl);
+            aurl = ToString(buf);
+            return new HohmPodcast(url, link, aurl);
         }
 
         public static void dump(BinaryReader reader, int length)

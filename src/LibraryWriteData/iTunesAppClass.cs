@@ -76,12 +76,12 @@ namespace iTunesAnalyze.LibraryWriteData
         {
             string resultfilepath = "";
             TagLib.File tagFile = TagLib.File.Create(filepath);
-            string _Artist = ToFolderName(tagFile.Tag.FirstPerformer, "Unknown Artist");
-            string _Album = ToFolderName(tagFile.Tag.Album, "Unknown Album");
+            string artist = ToFolderName(tagFile.Tag.FirstPerformer, "Unknown Artist");
+            string album = ToFolderName(tagFile.Tag.Album, "Unknown Album");
 
-            string artistFolder = System.IO.Path.Combine(BaseFolder, _Artist);
+            string artistFolder = System.IO.Path.Combine(BaseFolder, artist);
 
-            artistFolder = System.IO.Path.Combine(artistFolder, _Album);
+            artistFolder = System.IO.Path.Combine(artistFolder, album);
 
             if (!System.IO.Directory.Exists(artistFolder))
             {
@@ -312,10 +312,10 @@ namespace iTunesAnalyze.LibraryWriteData
                                     file = (IITFileOrCDTrack)track;
                                     if (file.Location != null)
                                     {
-                                        var UnitFileEntity = files.Where(f => f.FileaPth.Equals(file.Location));
-                                        if (UnitFileEntity != null && UnitFileEntity.ToList().Count > 0)
+                                        var matchedFiles = files.Where(f => f.FileaPth.Equals(file.Location));
+                                        if (matchedFiles != null && matchedFiles.ToList().Count > 0)
                                         {
-                                            UnitFileEntityValue = UnitFileEntity.First();
+                                            UnitFileEntityValue = matchedFiles.First();
                                             SuccessFileList.Add(UnitFileEntityValue);
 
                                         }
@@ -345,10 +345,10 @@ namespace iTunesAnalyze.LibraryWriteData
                                     file = (IITFileOrCDTrack)track;
                                     if (file.Location != null)
                                     {
-                                        var UnitFileEntity = files.Where(f => f.FileaPth.Equals(file.Location));
-                                        if (UnitFileEntity != null && UnitFileEntity.ToList().Count > 0)
+                                        var matchedFiles = files.Where(f => f.FileaPth.Equals(file.Location));
+                                        if (matchedFiles != null && matchedFiles.ToList().Count > 0)
                                         {
-                                            UnitFileEntityValue = UnitFileEntity.First();
+                                            UnitFileEntityValue = matchedFiles.First();
                                             SuccessFileList.Add(UnitFileEntityValue);
 
                                         }
@@ -630,10 +630,10 @@ namespace iTunesAnalyze.LibraryWriteData
                 return null;
             }
 
-            FileInfo laibraryfile2 = new FileInfo(iTunesLibPath);
+            FileInfo libraryFile = new FileInfo(iTunesLibPath);
 
-            LibraryAnalyze.ParseLibrary pl2 = new LibraryAnalyze.ParseLibrary();
-            result = pl2.parse(laibraryfile2);
+            LibraryAnalyze.ParseLibrary parseLibrary = new LibraryAnalyze.ParseLibrary();
+            result = parseLibrary.parse(libraryFile);
             return result;
         }
 
