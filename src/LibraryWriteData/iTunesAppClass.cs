@@ -176,7 +176,6 @@ namespace iTunesAnalyze.LibraryWriteData
                 catch
                 {
                     ClearAllMemoryObject();
-                    itunesapp = null;
                 }
 
                 #region
@@ -189,7 +188,6 @@ namespace iTunesAnalyze.LibraryWriteData
                     catch
                     {
                         ClearAllMemoryObject();
-                        itunesapp = null;
                     }
                 }
                 if (itunesapp != null)
@@ -201,7 +199,6 @@ namespace iTunesAnalyze.LibraryWriteData
                     catch
                     {
                         ClearAllMemoryObject();
-                        itunesapp = null;
                     }
                 }
                 #endregion
@@ -226,7 +223,6 @@ namespace iTunesAnalyze.LibraryWriteData
             if (itunesapp != null)
             {
                 ClearAllMemoryObject();
-                itunesapp = null;
             }
         }
 
@@ -238,7 +234,6 @@ namespace iTunesAnalyze.LibraryWriteData
                 {
                     itunesapp.Quit();
                     ClearAllMemoryObject();
-                    itunesapp = null;
                 }
                 catch
                 { }
