@@ -540,10 +540,6 @@ namespace iTunesAnalyze.LibraryAnalyze
                 }
 
                 GC.Collect();
-
-                bw.Close();
-
-
             }
         }
 
